@@ -224,9 +224,9 @@ namespace Gimped.DatabaseEngine
             string strWhere = "";
             foreach(Relation objRelation in objRelationList)
             {
-                // Only Set relations that point to an option with checked values add a filter.
+                // Only Constraint relations that point to an option with checked values add a filter.
                 // Unchecked options narrow nothing.
-                if(objRelation.Type == LinkType.Set && objRelation.WithOpt.SelectedItems.Count > 0)
+                if(objRelation.Type == LinkType.Constraint && objRelation.WithOpt.SelectedItems.Count > 0)
                 {
                     strWhere = strWhere + "AND " + objRelation.Set.Source.TableName + "." + objRelation.Set.Name + " IN(";
                     objTables.Add(objRelation.Set.Source.TableName);
