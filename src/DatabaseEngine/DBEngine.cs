@@ -146,8 +146,8 @@ namespace Gimped.DatabaseEngine
 
             string strSQL;
 
-            // Constraints start with "AND", so they attach to the join WHERE. With no joins, the
-            // WHERE is blank and the query begins "AND ...".
+            // Constraints start with "AND", so they attach to the WHERE that CreateWhereJoins
+            // opens, with or without joins.
             strSQL = string.Format("{0} {3} {1} {2}",
                 CreateSelect(objTables), 
                 CreateWhereJoins(_Settings.SelectRelations, objTables), 
@@ -212,9 +212,9 @@ namespace Gimped.DatabaseEngine
                     intJoinCnt ++;
                 }
             }
-            // With no joins, the caller still gets the blank spacer; otherwise the trailing "AND "
-            // is cut, leaving one space before the next part.
-            if(intJoinCnt == 0) return  "    ";
+            // With no joins, "WHERE 1=1" still opens a condition for the constraints' "AND"s;
+            // otherwise the trailing "AND " is cut, leaving one space before the next part.
+            if(intJoinCnt == 0) return  " WHERE 1=1 ";
             else strWhere = strWhere.Remove(strWhere.Length -4);
             return strWhere;
         }

@@ -291,7 +291,7 @@ namespace Gimped.XMLEngine
         private bool ParseSelect(XmlReader objReader)
         {
             //get all columns
-            while (objReader.Read() && objReader.Name != "constraint" && objReader.Name != "join")
+            while (objReader.Read() && objReader.Name != "constrain" && objReader.Name != "join")
             {
                 if (objReader.Name == "field")
                 {
