@@ -51,7 +51,7 @@ namespace Gimped.Tests
         [Fact]
         public void ReadSampleGivesOptionsRelationsAndSelectFields()
         {
-            SampleText();
+            StartTests.UseProjectRoot();
             GimpedSettings objSettings = Read("sample/sample.xml").Settings;
 
             Assert.Equal(new[] { "Maker", "Price" }, objSettings.OrderedOptions.Select(objOption => objOption.Input.Title));
@@ -108,7 +108,7 @@ namespace Gimped.Tests
         [Fact]
         public void UpdateNarrowsAndSelectAllWidens()
         {
-            SampleText();
+            StartTests.UseProjectRoot();
             GimpedSettings objSettings = Read("sample/sample.xml").Settings;
             DBaseConn objConnection = new DBaseConn();
             DBEngine objEngine = Initialize(objSettings, objConnection);
