@@ -78,6 +78,10 @@ namespace Gimped.Tests
             Assert.False(objParser.Read());
             Assert.Contains("\"nosuch\"", objParser.ErrorDesc);
 
+            Assert.True(objParser.Open(WriteConfig(strSample.Replace("<type>decimal</type></column>", "<type>decimal</type></column><column source=\"id\" alias=\"\"/>"))));
+            Assert.False(objParser.Read());
+            Assert.Equal("Blank column alias", objParser.ErrorDesc);
+
             Assert.True(objParser.ValidateXml("sample/sample.xml"), objParser.ErrorDesc);
             Assert.False(objParser.ValidateXml(WriteConfig(strSample.Replace("<field input=\"product_name\"/>", "<field/>"))));
             Assert.Contains("input", objParser.ErrorDesc);

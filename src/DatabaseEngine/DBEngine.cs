@@ -84,6 +84,8 @@ namespace Gimped.DatabaseEngine
                 strValue = reader[0].ToString();
                 objOption.ShownItems.Add(strValue);
             }
+            reader.Close();
+            command.Dispose();
 
             return true;
         }

@@ -66,6 +66,10 @@ namespace Gimped.XMLEngine
                 this.ErrorDesc = e.Message;
                 return false;
             }
+            finally
+            {
+                objReader.Close();
+            }
             return true;
         }
 
@@ -179,9 +183,7 @@ namespace Gimped.XMLEngine
                         // two databases throws and is reported through the catch below.
                         this.Settings.Tables.Add(objTable.TableName, objTable);
                         objXmlReader = objReader.ReadSubtree();
-                        // The return value is ignored, so a column error leaves ErrorDesc set
-                        // while table parsing carries on.
-                        this.ParseColumns(objXmlReader, objTable);
+                        if (this.ParseColumns(objXmlReader, objTable) == false) return false;
                     }
                     catch (Exception e)
                     {
