@@ -15,8 +15,6 @@ namespace Gimped.ConnectionEngine
 
         public bool Connect(ref GimpedSettings objMainSettingsObject)
         {
-            int i;
-
             // Exactly one data source is accepted, because the other engines always use
             // DataSources.Values[0].
             if (objMainSettingsObject.DataSources.Count > 1)
@@ -31,7 +29,6 @@ namespace Gimped.ConnectionEngine
                 return false;
             }
 
-            i = 0;
             DatabaseConnections = new List<OdbcConnection>();
             foreach (DataSource objDataSource in objMainSettingsObject.DataSources.Values)
             {
@@ -48,7 +45,6 @@ namespace Gimped.ConnectionEngine
                     ErrorDesc = ex.Message;
                     return false;
                 }
-                i++;
             }
             
             return true;
