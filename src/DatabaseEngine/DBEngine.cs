@@ -55,7 +55,6 @@ namespace Gimped.DatabaseEngine
         {
             OdbcCommand command;
             OdbcDataReader reader;
-            string strValue;
 
             try
             {
@@ -81,8 +80,7 @@ namespace Gimped.DatabaseEngine
             // Only the first column of each row is kept, converted to text.
             while(reader.Read())
             {
-                strValue = reader[0].ToString();
-                objOption.ShownItems.Add(strValue);
+                objOption.ShownItems.Add(reader[0].ToString());
             }
             reader.Close();
             command.Dispose();
