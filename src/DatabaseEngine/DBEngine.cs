@@ -183,14 +183,14 @@ namespace Gimped.DatabaseEngine
         private string CreateFrom(List<string> objTables)
         {
             string strTables = " FROM ";
-            string tmp;
+            string strTable;
             for (int i = objTables.Count - 1; i >= 0; i--)
             {
-                tmp = objTables[i];
+                strTable = objTables[i];
                 objTables.RemoveAt(i);
-                if (!objTables.Contains(tmp))
+                if (!objTables.Contains(strTable))
                 {
-                    strTables = strTables + tmp + ", ";
+                    strTables = strTables + strTable + ", ";
                 }
             }
             strTables = strTables.Remove(strTables.Length - 2);
